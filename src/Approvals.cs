@@ -14,4 +14,6 @@ public sealed record ApprovalPollRequest(string DeviceCode);
 
 public sealed record ApprovalPollResponse(string Status, EnrollResponse? Enrollment = null);
 
+public sealed record EnrollResponse;
+
 public sealed record ApprovalDecision(string UserCode, bool Approve);

@@ -1,6 +1,23 @@
 namespace Hive.Core;
 
 /// <summary>
+/// Gateway is the site PC that hosts a desktop session; Technician is the viewer.
+/// </summary>
+public enum DeviceRole { Gateway, Technician }
+
+/// <summary>
+/// The site gateway's PLC network: discovery profile, subnet, the adapter and its address, and the
+/// SLMP port and Modbus unit that discovery probes use.
+/// </summary>
+public sealed record GatewaySettings(
+    DiscoveryProfile Profile,
+    string Subnet,
+    string LocalAddress,
+    string AdapterId,
+    int SlmpPort,
+    byte ModbusUnit);
+
+/// <summary>
 /// SiteIndex and the gateway settings travel with each device record.
 /// </summary>
 public sealed record DeviceInfo(

@@ -1,5 +1,7 @@
 namespace Hive.Core;
 
+public enum DiscoveryProfile { All, SiemensProfinet, AllenBradleyEtherNetIp, MitsubishiSlmp, DeltaModbus }
+
 public sealed record DiscoveryChoice(DiscoveryProfile Profile, string Label, string Help, string Action);
 
 public static class DiscoveryProfiles
