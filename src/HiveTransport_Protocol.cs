@@ -22,10 +22,11 @@ public sealed record SessionChannelMessage(string Channel, string Kind, JsonElem
         => new(channel, kind, JsonSerializer.SerializeToElement(value, Json.Options));
 
     /// <summary>
-    /// Throws InvalidDataException when the payload deserializes to null, such as a JSON null, so
-    /// callers never receive null for reference types.
+    /// Throws InvalidDataException when the payload is missing or deserializes to null, such as a
+    /// JSON null, so callers never receive null for reference types.
     /// </summary>
     public T Read<T>()
-        => JsonSerializer.Deserialize<T>(Payload, Json.Options) ?? throw new InvalidDataException("Missing session data.");
+        => Payload.ValueKind == JsonValueKind.Undefined ? throw new InvalidDataException("Missing session data.")
+            : JsonSerializer.Deserialize<T>(Payload, Json.Options) ?? throw new InvalidDataException("Missing session data.");
 }
 public sealed record RemoteMonitor(int Index, string Name, int Width, int Height, bool Primary);
