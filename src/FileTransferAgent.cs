@@ -68,6 +68,55 @@ public sealed class FileTransferAgent : IAsyncDisposable
         return await reply.Task.WaitAsync(timeout, stop);
     }
 
+    /// <summary>
+    /// Offers the file to the peer and sends it from the offset the peer accepts, so a transfer
+    /// cancelled earlier resumes from its retained partial file.
+    /// </summary>
+    public async Task Send(string path, CancellationToken cancellationToken = default)
+    {
+        await _outgoingGate.WaitAsync(cancellationToken);
+        try
+        {
+            await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, FileOptions.Asynchronous);
+            var sha256 = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellationToken)).ToLowerInvariant();
+            var name = Path.GetFileName(path);
+            var id = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(name + "\n" + input.Length + "\n" + sha256))).ToLowerInvariant();
+            var offer = new FileOffer(id, name, input.Length, sha256);
+            Validate(offer);
+            using var stop = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token, cancellationToken);
+            lock (_replyGate) { _outgoingId = id; _outgoingStop = stop; }
+            try
+            {
+                // The peer's reply to the offer waits for a person there to choose a destination.
+                var accepted = Expect(await Exchange(new("offer", id, 0, null, offer), TimeSpan.FromMinutes(10), stop.Token), "accept");
+                if (accepted.Offset < 0 || accepted.Offset > offer.Length) throw new InvalidDataException("Invalid resume offset.");
+                input.Position = accepted.Offset;
+                var buffer = new byte[ChunkSize];
+                for (int read; (read = await input.ReadAsync(buffer, stop.Token)) > 0;)
+                {
+                    if (Expect(await Exchange(new("chunk", id, input.Position - read, Convert.ToBase64String(buffer, 0, read)), TimeSpan.FromMinutes(1), stop.Token), "ack").Offset != input.Position)
+                        throw new InvalidDataException("File chunk acknowledgement is out of order.");
+                    Progress?.Invoke(new(id, name, offer.Length, input.Position, "Sending", false));
+                }
+                Expect(await Exchange(new("finish", id, offer.Length), TimeSpan.FromMinutes(10), stop.Token), "complete");
+                Progress?.Invoke(new(id, name, offer.Length, offer.Length, "Completed", false));
+                Completed?.Invoke("sent", offer.Length);
+            }
+            catch (OperationCanceledException)
+            {
+                // The peer closes its side and keeps the partial file for resume.
+                try { await _send(new("cancel", id), CancellationToken.None); } catch (Exception) { }
+                throw;
+            }
+            finally { lock (_replyGate) { _outgoingId = null; _outgoingStop = null; } }
+        }
+        finally { _outgoingGate.Release(); }
+    }
+
+    private static FileWire Expect(FileWire reply, string kind) =>
+        reply.Kind == "reject" ? throw new InvalidDataException(reply.Error ?? "The recipient rejected this file.")
+        : reply.Kind == kind ? reply : throw new InvalidDataException("Unexpected file transfer reply.");
+
     public Task Handle(FileWire message)
     {
         if (_stop.IsCancellationRequested) return Task.CompletedTask;
