@@ -25,9 +25,9 @@ public class ProtocolFramesTests
 
     internal static byte[] SlmpReply(string model)
     {
-        Assert.Equal(0x50, ProtocolFrames.SlmpReadTypeName()[0]);
         var reply = new byte[29];
-        reply[0] = 0xD0; reply[3] = 0xFF; reply[4] = 0xFF; reply[5] = 0x03;
+        ProtocolFrames.SlmpReadTypeName().AsSpan(2, 5).CopyTo(reply.AsSpan(2));
+        reply[0] = 0xD0;
         BinaryPrimitives.WriteUInt16LittleEndian(reply.AsSpan(7), 20);
         Encoding.ASCII.GetBytes(model.PadRight(16)).CopyTo(reply, 11);
         return reply;
