@@ -47,11 +47,16 @@ public sealed class FileTransferAgent : IAsyncDisposable
         if (!Regex.IsMatch(offer.Id ?? "", "^[a-f0-9]{64}$") || !Regex.IsMatch(offer.Sha256 ?? "", "^[a-f0-9]{64}$") || offer.Length < 0 || offer.Length > MaximumFileSize
             || string.IsNullOrWhiteSpace(offer.Name) || offer.Name.Length > 180 || offer.Name.Any(c => char.IsControl(c) || "<>:\"/\\|?*".Contains(c)) || offer.Name.EndsWith('.') || offer.Name.EndsWith(' ') || offer.Name == "." || offer.Name == ".." || Regex.IsMatch(offer.Name.Split('.')[0], "^(CON|PRN|AUX|NUL|COM[0-9]|LPT[0-9])$", RegexOptions.IgnoreCase))
             throw new InvalidDataException("Invalid incoming filename, size or transfer identity.");
+        if (Identity(offer.Name, offer.Length, offer.Sha256!) != offer.Id)
+            throw new InvalidDataException("File identity does not match its metadata.");
+    }
+
+    private static string Identity(string name, long length, string sha256)
+    {
         var material = System.Text.Encoding.UTF8;
         // Canonical form is "name\nlength\nsha256", e.g. "a.txt\n5\n<hash>", hashed as UTF-8.
-        var canonical = offer.Name + "\n" + offer.Length + "\n" + offer.Sha256;
-        if (Convert.ToHexString(SHA256.HashData(material.GetBytes(canonical))).ToLowerInvariant() != offer.Id)
-            throw new InvalidDataException("File identity does not match its metadata.");
+        var canonical = name + "\n" + length + "\n" + sha256;
+        return Convert.ToHexString(SHA256.HashData(material.GetBytes(canonical))).ToLowerInvariant();
     }
 
     /// <summary>
@@ -80,7 +85,7 @@ public sealed class FileTransferAgent : IAsyncDisposable
             await using var input = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, ChunkSize, FileOptions.Asynchronous);
             var sha256 = Convert.ToHexString(await SHA256.HashDataAsync(input, cancellationToken)).ToLowerInvariant();
             var name = Path.GetFileName(path);
-            var id = Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(name + "\n" + input.Length + "\n" + sha256))).ToLowerInvariant();
+            var id = Identity(name, input.Length, sha256);
             var offer = new FileOffer(id, name, input.Length, sha256);
             Validate(offer);
             using var stop = CancellationTokenSource.CreateLinkedTokenSource(_stop.Token, cancellationToken);
