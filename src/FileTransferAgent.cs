@@ -262,7 +262,7 @@ public sealed class FileTransferAgent : IAsyncDisposable
             }
             // Clearing _incoming lets the peer send a fresh offer; the non-corrupt part file
             // remains for resume.
-            incoming.Stop.Cancel(); _incoming = null;
+            incoming.Stop.Cancel(); _incoming = null; incoming.Stop.Dispose();
         }
 
         }

@@ -39,5 +39,5 @@ public sealed class SessionCipher : IDisposable
 		// forward. Packets must arrive in order, and gaps are allowed.
 		lock(_ecdh){if(_receiveKey is null || packet.Length<28)throw new CryptographicException("Invalid encrypted packet.");var number=BinaryPrimitives.ReadUInt64BigEndian(packet.Slice(4,8));if(number<=_receiveSequence)throw new CryptographicException("Replayed or reordered packet.");var plain=new byte[packet.Length-28];using var aes=new AesGcm(_receiveKey,16);aes.Decrypt(packet[..12],packet[28..],packet.Slice(12,16),plain,_aad);_receiveSequence=number;return plain;}
 	}
-	public void Dispose(){lock(_ecdh){if(_sendKey!=null)CryptographicOperations.ZeroMemory(_sendKey);if(_receiveKey!=null)CryptographicOperations.ZeroMemory(_receiveKey);_ecdh.Dispose();}}
+	public void Dispose(){lock(_ecdh){if(_sendKey!=null)CryptographicOperations.ZeroMemory(_sendKey);if(_receiveKey!=null)CryptographicOperations.ZeroMemory(_receiveKey);_sendKey=_receiveKey=null;_ecdh.Dispose();}}
 }

@@ -33,5 +33,7 @@ public class SessionCipherTests
         var (otherHost, otherViewer) = Pair("s1", "s2");
         Assert.ThrowsAny<CryptographicException>(() => otherViewer.Decrypt(otherHost.Encrypt([1])));
         Assert.Throws<InvalidOperationException>(() => new SessionCipher().Encrypt([1]));
+        host.Dispose();
+        Assert.Throws<InvalidOperationException>(() => host.Encrypt([1]));
     }
 }
