@@ -53,10 +53,9 @@ public sealed class FileTransferAgent : IAsyncDisposable
 
     private static string Identity(string name, long length, string sha256)
     {
-        var material = System.Text.Encoding.UTF8;
         // Canonical form is "name\nlength\nsha256", e.g. "a.txt\n5\n<hash>", hashed as UTF-8.
         var canonical = name + "\n" + length + "\n" + sha256;
-        return Convert.ToHexString(SHA256.HashData(material.GetBytes(canonical))).ToLowerInvariant();
+        return Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(canonical))).ToLowerInvariant();
     }
 
     /// <summary>
