@@ -71,7 +71,7 @@ public static class ProtocolFrames
  public static byte[] DcpIdentify(ReadOnlySpan<byte> mac,uint transaction)
  {
   if(mac.Length!=6)throw new ArgumentException("A six-byte adapter MAC is required.");
-  var p=new byte[60]; new byte[]{1,0x0E,0xCF,0,0,0}.CopyTo(p,0);mac.CopyTo(p.AsSpan(6));p[12]=0x88;p[13]=0x92;p[14]=0xFE;p[15]=0xFE;p[16]=5;p[17]=0;BinaryPrimitives.WriteUInt32BigEndian(p.AsSpan(18),transaction);BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(22),0x80);BinaryPrimitives.WriteUInt16BigEndian(p.AsSpan(24),4);p[26]=0xFF;p[27]=0xFF;return p;
+  var packet=new byte[60]; new byte[]{1,0x0E,0xCF,0,0,0}.CopyTo(packet,0);mac.CopyTo(packet.AsSpan(6));packet[12]=0x88;packet[13]=0x92;packet[14]=0xFE;packet[15]=0xFE;packet[16]=5;packet[17]=0;BinaryPrimitives.WriteUInt32BigEndian(packet.AsSpan(18),transaction);BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(22),0x80);BinaryPrimitives.WriteUInt16BigEndian(packet.AsSpan(24),4);packet[26]=0xFF;packet[27]=0xFF;return packet;
  }
  public static PlcDevice? ParseDcp(ReadOnlySpan<byte> data,uint transaction)
  {
@@ -83,7 +83,7 @@ public static class ProtocolFrames
   string ip="",station="",id="PROFINET device"; ushort vendor=0;
   // Each option's length includes a 2-byte block-info prefix, which is skipped. Odd lengths are
   // padded to even, so an option of length 5 advances offset by 6.
-  while(offset+4<=end){byte option=data[offset],sub=data[offset+1];var option_length=BinaryPrimitives.ReadUInt16BigEndian(data[(offset+2)..]);offset+=4;if(offset+option_length>end||option_length<2)return null;var value=data.Slice(offset+2,option_length-2);if(option==1&&sub==2&&value.Length>=12)ip=new IPAddress(value[..4]).ToString();if(option==2&&sub==1)id=Encoding.ASCII.GetString(value).Trim('\0',' ');if(option==2&&sub==2)station=Encoding.ASCII.GetString(value).Trim('\0',' ');if(option==2&&sub==3&&value.Length>=4)vendor=BinaryPrimitives.ReadUInt16BigEndian(value);offset+=option_length+(option_length%2);}
+  while(offset+4<=end){byte option=data[offset],sub=data[offset+1];var optionLength=BinaryPrimitives.ReadUInt16BigEndian(data[(offset+2)..]);offset+=4;if(offset+optionLength>end||optionLength<2)return null;var value=data.Slice(offset+2,optionLength-2);if(option==1&&sub==2&&value.Length>=12)ip=new IPAddress(value[..4]).ToString();if(option==2&&sub==1)id=Encoding.ASCII.GetString(value).Trim('\0',' ');if(option==2&&sub==2)station=Encoding.ASCII.GetString(value).Trim('\0',' ');if(option==2&&sub==3&&value.Length>=4)vendor=BinaryPrimitives.ReadUInt16BigEndian(value);offset+=optionLength+(optionLength%2);}
   var mac=Convert.ToHexString(data.Slice(6,6)); return new PlcDevice("dcp:"+mac,string.IsNullOrEmpty(ip)?"Unassigned":ip,string.IsNullOrEmpty(station)?id:station,vendor==42?"Siemens":$"PROFINET vendor {vendor}",id,"PROFINET DCP",mac,"Device identity",102);
  }
 }
