@@ -26,7 +26,7 @@ public sealed class AdaptiveScreenQuality(TimeProvider clock=null!)
  public void Observe(TimeSpan delivered,TimeSpan captured,int bytes)
  {
   if(delivered<TimeSpan.Zero||captured<TimeSpan.Zero||bytes<0)throw new ArgumentOutOfRangeException(nameof(delivered));
-  if(delivered.TotalMilliseconds>1500||bytes>900_000){
+  if(delivered.TotalMilliseconds>1500||bytes>ScreenFrameCodec.MaximumJpegBytes){
    Congested();return;}
   // It takes two slow frames in a row to step down. A single frame over 1500 ms or 900,000 bytes
   // steps down at once.
